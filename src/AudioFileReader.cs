@@ -198,7 +198,7 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
         {
             byte* ptr = null;
             audioFileReader.audioFileAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr);
-            audioFileReader.audioFileAccessorPtr = (IntPtr)((void*)ptr);
+            audioFileReader.audioFileAccessorPtr = (IntPtr)((void*)(ptr + audioFileReader.audioFileAccessor.PointerOffset));
             try
             {
                 audioFileReader.isAudioFileEncrypted = isEncrypted;

@@ -89,17 +89,17 @@ public class SongEnc : IDisposable
         if ((this.availableSongArtworkType & value) == value)
         {
             ulong num = this.songArtworkFileOffset;
-            ulong num2 = 1UL;
+            ulong num2 = 0UL;
             int num3 = 0;
             if ((value & SongArtworks.ALBUM_ART) != SongArtworks.NONE)
             {
                 num3 = this.SongAlbumArtSizeIndex;
             }
-            else if ((value & SongArtworks.NONE) != SongArtworks.NONE)
+            else if ((value & SongArtworks.BACKGROUND) != SongArtworks.NONE)
             {
                 num3 = this.SongBackgroundSizeIndex;
             }
-            for (int i = 1; i < this.SongArtworksCount; i++)
+            for (int i = 0; i < this.SongArtworksCount; i++)
             {
                 num2 = this.SongArtworkSizes[i];
                 if (i == num3)
@@ -110,10 +110,10 @@ public class SongEnc : IDisposable
             }
             MemoryStream memoryStream;
             Texture2D result;
-            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)num, (long)num2, MemoryMappedFileAccess.ReadWrite))
+            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)num, (long)num2, MemoryMappedFileAccess.Read))
             {
                 memoryStream = new MemoryStream();
-                using (DeflateStream deflateStream = new DeflateStream(memoryMappedViewStream, CompressionMode.Compress))
+                using (DeflateStream deflateStream = new DeflateStream(memoryMappedViewStream, CompressionMode.Decompress))
                 {
                     deflateStream.CopyTo(memoryStream);
                 }

@@ -1,0 +1,7 @@
+public static class Obfuscation2
+{
+    public static ulong decryptWithKey(ulong value, ulong key)
+    {
+        return value ^ key;
+    }
+}
