@@ -80,6 +80,10 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
 
     public void Dispose()
     {
+        if (this.bassCallbackContext == null)
+        {
+            return;
+        }
         this.ReleaseBassStream();
         if (!this.bassCallbackContext.releaseAudioFile)
         {
@@ -226,7 +230,7 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
                     audioFileReader.SngFileXorKeyIV2 = (ulong)(*(long*)(void*)(intPtr + 16));
                     audioFileReader.audioFileSize = *(long*)(void*)(intPtr + 24) & long.MaxValue;
                     audioFileReader.audioFileAccessorPtr += 32;
-                    if (32L + audioFileReader.audioFileSize > size)
+                    if (audioFileReader.audioFileSize > size - 32L)
                     {
                         throw new ArgumentException("size too small", "size");
                     }

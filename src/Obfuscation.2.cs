@@ -91,9 +91,9 @@ public static partial class Obfuscation
         }
 
         int byteCount = Unsafe.SizeOf<T>() * (int) count;
-        byte* dstPointer = (byte*) Unsafe.AsPointer(ref dst[0]);
+        ref byte dstPointer = ref Unsafe.As<T, byte>(ref dst[0]);
 
-        Unsafe.CopyBlockUnaligned(ref Unsafe.AsRef<byte>(dstPointer), ref byteArray[offset], (uint) byteCount);
+        Unsafe.CopyBlockUnaligned(ref dstPointer, ref byteArray[offset], (uint) byteCount);
 
         return byteCount;
     }

@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.IO.Compression;
 using System.IO.MemoryMappedFiles;
+using System.Numerics;
 using System.Runtime.CompilerServices;
 using Unity.Collections;
 using UnityEngine;
@@ -192,7 +193,7 @@ public class SongEnc : IDisposable
 
     public bool HasSeveralArtworkFlags(SongArtworks value)
     {
-        return (byte)(this.availableSongArtworkType & value) > 1;
+        return BitOperations.PopCount((uint)(this.availableSongArtworkType & value)) > 1;
     }
 
     [SuppressMessage("Reliability", "CA2000:Dispose objects before losing scope", Justification = "AudioFileEntry will have ownership, so will be disposed by AudioFileEntry")]
@@ -245,9 +246,15 @@ public class SongEnc : IDisposable
                     Obfuscation.typedMemcpy<ulong>(array, ref num5, this.SongArtworkSizes, (uint)this.SongArtworksCount);
                 }
                 this.unusedBuffer = new ulong[num7];
-                Obfuscation.typedMemcpy<ulong>(array, ref num5, this.unusedBuffer, (uint)num7);
+                if (num7 > 0)
+                {
+                    Obfuscation.typedMemcpy<ulong>(array, ref num5, this.unusedBuffer, (uint)num7);
+                }
                 this.AudioFileSizes = new ulong[num7];
-                Obfuscation.typedMemcpy<ulong>(array, ref num5, this.AudioFileSizes, (uint)num7);
+                if (num7 > 0)
+                {
+                    Obfuscation.typedMemcpy<ulong>(array, ref num5, this.AudioFileSizes, (uint)num7);
+                }
                 if (num6 < 0L || num6 > memoryMappedViewAccessor.Capacity - num)
                 {
                     throw new InvalidDataException("Chart size exceeds file size");

@@ -28,6 +28,10 @@ public class SongEncTests
             Assert.Equal(new ulong[] { 32 + 74, 32 + 9 }, song.AudioFileSizes);
             Assert.Equal(2, song.AudioEntries.Length);
         }
+        using (SongEnc song = new SongFileWriter().Open())
+        {
+            Assert.Empty(song.AudioEntries);
+        }
     }
 
     [Fact]
@@ -51,6 +55,7 @@ public class SongEncTests
         Assert.Equal("Entry count exceeds header size", Refusal<InvalidDataException>(writer => writer.AudioCountExtra = 1).Message);
         Assert.Equal("Chart size exceeds file size", Refusal<InvalidDataException>(writer => writer.ChartLengthExtra = 1 << 20).Message);
         Assert.Equal("size", Refusal<ArgumentException>(writer => writer.AudioLengthExtra = 1).ParamName);
+        Assert.Equal("size", Refusal<ArgumentException>(writer => { writer.AudioEntries.RemoveAt(1); writer.AudioLengthExtra = long.MaxValue - 74; }).ParamName);
     }
 
     [Fact]
