@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 public static partial class Obfuscation
@@ -91,9 +92,11 @@ public static partial class Obfuscation
         }
 
         int byteCount = Unsafe.SizeOf<T>() * (int) count;
-        ref byte dstPointer = ref Unsafe.As<T, byte>(ref dst[0]);
+        // The array data references take no index, so a count of zero copies nothing, even from an
+        // empty array or at the end of byteArray.
+        ref byte dstPointer = ref Unsafe.As<T, byte>(ref MemoryMarshal.GetArrayDataReference(dst));
 
-        Unsafe.CopyBlockUnaligned(ref dstPointer, ref byteArray[offset], (uint) byteCount);
+        Unsafe.CopyBlockUnaligned(ref dstPointer, ref Unsafe.Add(ref MemoryMarshal.GetArrayDataReference(byteArray), offset), (uint) byteCount);
 
         return byteCount;
     }

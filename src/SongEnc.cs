@@ -246,15 +246,9 @@ public class SongEnc : IDisposable
                     Obfuscation.typedMemcpy<ulong>(array, ref num5, this.SongArtworkSizes, (uint)this.SongArtworksCount);
                 }
                 this.unusedBuffer = new ulong[num7];
-                if (num7 > 0)
-                {
-                    Obfuscation.typedMemcpy<ulong>(array, ref num5, this.unusedBuffer, (uint)num7);
-                }
+                Obfuscation.typedMemcpy<ulong>(array, ref num5, this.unusedBuffer, (uint)num7);
                 this.AudioFileSizes = new ulong[num7];
-                if (num7 > 0)
-                {
-                    Obfuscation.typedMemcpy<ulong>(array, ref num5, this.AudioFileSizes, (uint)num7);
-                }
+                Obfuscation.typedMemcpy<ulong>(array, ref num5, this.AudioFileSizes, (uint)num7);
                 if (num6 < 0L || num6 > memoryMappedViewAccessor.Capacity - num)
                 {
                     throw new InvalidDataException("Chart size exceeds file size");
