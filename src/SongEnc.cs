@@ -36,38 +36,35 @@ public class SongEnc : IDisposable
     {
         if ((this.availableSongArtworkType & value) == value)
         {
-            ulong num = this.songArtworkFileOffset;
-            ulong num2 = 0UL;
-            int num3 = 0;
+            ulong artworkOffset = this.songArtworkFileOffset;
+            ulong artworkSize = 0UL;
+            int artworkSizeIndex = 0;
             if ((value & SongArtworks.ALBUM_ART) != SongArtworks.NONE)
             {
-                num3 = this.SongAlbumArtSizeIndex;
+                artworkSizeIndex = this.SongAlbumArtSizeIndex;
             }
             else if ((value & SongArtworks.BACKGROUND) != SongArtworks.NONE)
             {
-                num3 = this.SongBackgroundSizeIndex;
+                artworkSizeIndex = this.SongBackgroundSizeIndex;
             }
             for (int i = 0; i < this.SongArtworksCount; i++)
             {
-                num2 = this.SongArtworkSizes[i];
-                if (i == num3)
+                artworkSize = this.SongArtworkSizes[i];
+                if (i == artworkSizeIndex)
                 {
                     break;
                 }
-                num += num2;
+                artworkOffset += artworkSize;
             }
-            MemoryStream memoryStream;
-            Texture2D result;
-            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)num, (long)num2, MemoryMappedFileAccess.Read))
+            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)artworkOffset, (long)artworkSize, MemoryMappedFileAccess.Read))
             {
-                memoryStream = new MemoryStream();
+                MemoryStream memoryStream = new MemoryStream();
                 using (DeflateStream deflateStream = new DeflateStream(memoryMappedViewStream, CompressionMode.Decompress))
                 {
                     deflateStream.CopyTo(memoryStream);
                 }
-                result = GlobalVariables.imageDataToTexture(memoryStream.ToArray(), false);
+                return GlobalVariables.imageDataToTexture(memoryStream.ToArray(), false);
             }
-            return result;
         }
         return null;
     }
@@ -78,49 +75,46 @@ public class SongEnc : IDisposable
         {
             throw new ArgumentOutOfRangeException("count");
         }
-        byte* ptr2 = null;
-        memoryMappedViewAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr2);
-        Unsafe.CopyBlockUnaligned(ref dst[0], ref Unsafe.AsRef<byte>(ptr2 + ptr), count);
+        byte* viewPointer = null;
+        memoryMappedViewAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref viewPointer);
+        Unsafe.CopyBlockUnaligned(ref dst[0], ref Unsafe.AsRef<byte>(viewPointer + ptr), count);
         memoryMappedViewAccessor.SafeMemoryMappedViewHandle.ReleasePointer();
-        ptr += (int)count;
+        ptr += count;
     }
 
     public Texture2D getAlbumArt(SongArtworks value)
     {
         if ((this.availableSongArtworkType & value) == value)
         {
-            ulong num = this.songArtworkFileOffset;
-            ulong num2 = 0UL;
-            int num3 = 0;
+            ulong artworkOffset = this.songArtworkFileOffset;
+            ulong artworkSize = 0UL;
+            int artworkSizeIndex = 0;
             if ((value & SongArtworks.ALBUM_ART) != SongArtworks.NONE)
             {
-                num3 = this.SongAlbumArtSizeIndex;
+                artworkSizeIndex = this.SongAlbumArtSizeIndex;
             }
             else if ((value & SongArtworks.BACKGROUND) != SongArtworks.NONE)
             {
-                num3 = this.SongBackgroundSizeIndex;
+                artworkSizeIndex = this.SongBackgroundSizeIndex;
             }
             for (int i = 0; i < this.SongArtworksCount; i++)
             {
-                num2 = this.SongArtworkSizes[i];
-                if (i == num3)
+                artworkSize = this.SongArtworkSizes[i];
+                if (i == artworkSizeIndex)
                 {
                     break;
                 }
-                num += num2;
+                artworkOffset += artworkSize;
             }
-            MemoryStream memoryStream;
-            Texture2D result;
-            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)num, (long)num2, MemoryMappedFileAccess.Read))
+            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)artworkOffset, (long)artworkSize, MemoryMappedFileAccess.Read))
             {
-                memoryStream = new MemoryStream();
+                MemoryStream memoryStream = new MemoryStream();
                 using (DeflateStream deflateStream = new DeflateStream(memoryMappedViewStream, CompressionMode.Decompress))
                 {
                     deflateStream.CopyTo(memoryStream);
                 }
-                result = GlobalVariables.imageDataToTexture(memoryStream.ToArray(), true);
+                return GlobalVariables.imageDataToTexture(memoryStream.ToArray(), true);
             }
-            return result;
         }
         return null;
     }
@@ -129,27 +123,27 @@ public class SongEnc : IDisposable
     {
         if ((this.availableSongArtworkType & artwork) == artwork)
         {
-            ulong num = this.songArtworkFileOffset;
-            ulong num2 = 0UL;
-            int num3 = 0;
+            ulong artworkOffset = this.songArtworkFileOffset;
+            ulong artworkSize = 0UL;
+            int artworkSizeIndex = 0;
             if ((artwork & SongArtworks.ALBUM_ART) != SongArtworks.NONE)
             {
-                num3 = this.SongAlbumArtSizeIndex;
+                artworkSizeIndex = this.SongAlbumArtSizeIndex;
             }
             else if ((artwork & SongArtworks.BACKGROUND) != SongArtworks.NONE)
             {
-                num3 = this.SongBackgroundSizeIndex;
+                artworkSizeIndex = this.SongBackgroundSizeIndex;
             }
-            for (int num4 = 0; num4 < this.SongArtworksCount; num4++)
+            for (int i = 0; i < this.SongArtworksCount; i++)
             {
-                num2 = this.SongArtworkSizes[num4];
-                if (num4 == num3)
+                artworkSize = this.SongArtworkSizes[i];
+                if (i == artworkSizeIndex)
                 {
                     break;
                 }
-                num += num2;
+                artworkOffset += artworkSize;
             }
-            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)num, (long)num2, MemoryMappedFileAccess.Read))
+            using (MemoryMappedViewStream memoryMappedViewStream = this.sngFile.CreateViewStream((long)artworkOffset, (long)artworkSize, MemoryMappedFileAccess.Read))
             {
                 MemoryStream memoryStream = new MemoryStream();
                 using (DeflateStream deflateStream = new DeflateStream(memoryMappedViewStream, CompressionMode.Decompress))
@@ -204,69 +198,69 @@ public class SongEnc : IDisposable
             this.sngFile = MemoryMappedFile.CreateFromFile(File.OpenRead(filePath), null, 0L, MemoryMappedFileAccess.Read, HandleInheritability.None, false);
             using (MemoryMappedViewAccessor memoryMappedViewAccessor = this.sngFile.CreateViewAccessor(0L, 0L, MemoryMappedFileAccess.Read))
             {
-                long num = 0L;
-                ulong num3 = Obfuscation.reverseEightBytes(memoryMappedViewAccessor.ReadUInt64(num));
-                num += (long)Unsafe.SizeOf<ulong>();
-                ulong num4 = Obfuscation2.decryptWithKey(memoryMappedViewAccessor.ReadUInt64(num), num3);
-                num += (long)Unsafe.SizeOf<ulong>();
+                long position = 0L;
+                ulong headerKey = Obfuscation.reverseEightBytes(memoryMappedViewAccessor.ReadUInt64(position));
+                position += Unsafe.SizeOf<ulong>();
+                ulong headerSize = Obfuscation2.decryptWithKey(memoryMappedViewAccessor.ReadUInt64(position), headerKey);
+                position += Unsafe.SizeOf<ulong>();
                 this.songMetadata = new SongMetadata();
-                if (num4 > (ulong)(memoryMappedViewAccessor.Capacity - num))
+                if (headerSize > (ulong)(memoryMappedViewAccessor.Capacity - position))
                 {
                     throw new InvalidDataException("Header size exceeds file size");
                 }
-                byte[] array = new byte[num4];
-                this.readMemoryMappedFile(memoryMappedViewAccessor, array, (uint)num4, ref num);
-                array = InflateByteArray.inflateByteArray(array);
-                int num5 = 0;
-                this.version = Obfuscation.readUInt32(array, ref num5);
+                byte[] header = new byte[headerSize];
+                this.readMemoryMappedFile(memoryMappedViewAccessor, header, (uint)headerSize, ref position);
+                header = InflateByteArray.inflateByteArray(header);
+                int headerPosition = 0;
+                this.version = Obfuscation.readUInt32(header, ref headerPosition);
                 if (this.version != SongEnc.ExpectedVersion)
                 {
                     return;
                 }
-                this.songMetadata.unserialize(array, ref num5);
-                long num6 = Obfuscation.readInt64(array, ref num5);
-                int num7 = Obfuscation.readInt32(array, ref num5);
-                this.availableSongArtworkType = (SongArtworks)Obfuscation.readByte(array, ref num5);
-                this.SongArtworksCount = Obfuscation.readInt32(array, ref num5);
+                this.songMetadata.unserialize(header, ref headerPosition);
+                long chartSize = Obfuscation.readInt64(header, ref headerPosition);
+                int audioEntryCount = Obfuscation.readInt32(header, ref headerPosition);
+                this.availableSongArtworkType = (SongArtworks)Obfuscation.readByte(header, ref headerPosition);
+                this.SongArtworksCount = Obfuscation.readInt32(header, ref headerPosition);
                 if ((this.availableSongArtworkType & SongArtworks.ALBUM_ART) != SongArtworks.NONE)
                 {
-                    this.SongAlbumArtSizeIndex = Obfuscation.readInt32(array, ref num5);
+                    this.SongAlbumArtSizeIndex = Obfuscation.readInt32(header, ref headerPosition);
                 }
                 if ((this.availableSongArtworkType & SongArtworks.BACKGROUND) != SongArtworks.NONE)
                 {
-                    this.SongBackgroundSizeIndex = Obfuscation.readInt32(array, ref num5);
+                    this.SongBackgroundSizeIndex = Obfuscation.readInt32(header, ref headerPosition);
                 }
-                if (this.SongArtworksCount < 0 || num7 < 0 || ((long)this.SongArtworksCount + 2L * (long)num7) * 8L > (long)(array.Length - num5))
+                if (this.SongArtworksCount < 0 || audioEntryCount < 0 || (this.SongArtworksCount + 2L * audioEntryCount) * 8L > header.Length - headerPosition)
                 {
                     throw new InvalidDataException("Entry count exceeds header size");
                 }
                 this.SongArtworkSizes = new ulong[this.SongArtworksCount];
                 if (this.SongArtworksCount > 0)
                 {
-                    Obfuscation.typedMemcpy<ulong>(array, ref num5, this.SongArtworkSizes, (uint)this.SongArtworksCount);
+                    Obfuscation.typedMemcpy<ulong>(header, ref headerPosition, this.SongArtworkSizes, (uint)this.SongArtworksCount);
                 }
-                this.unusedBuffer = new ulong[num7];
-                Obfuscation.typedMemcpy<ulong>(array, ref num5, this.unusedBuffer, (uint)num7);
-                this.AudioFileSizes = new ulong[num7];
-                Obfuscation.typedMemcpy<ulong>(array, ref num5, this.AudioFileSizes, (uint)num7);
-                if (num6 < 0L || num6 > memoryMappedViewAccessor.Capacity - num)
+                this.unusedBuffer = new ulong[audioEntryCount];
+                Obfuscation.typedMemcpy<ulong>(header, ref headerPosition, this.unusedBuffer, (uint)audioEntryCount);
+                this.AudioFileSizes = new ulong[audioEntryCount];
+                Obfuscation.typedMemcpy<ulong>(header, ref headerPosition, this.AudioFileSizes, (uint)audioEntryCount);
+                if (chartSize < 0L || chartSize > memoryMappedViewAccessor.Capacity - position)
                 {
                     throw new InvalidDataException("Chart size exceeds file size");
                 }
-                this.midiData = new byte[num6];
-                this.readMemoryMappedFile(memoryMappedViewAccessor, this.midiData, (uint)num6, ref num);
+                this.midiData = new byte[chartSize];
+                this.readMemoryMappedFile(memoryMappedViewAccessor, this.midiData, (uint)chartSize, ref position);
                 this.midiData = InflateByteArray.inflateByteArray(this.midiData);
-                this.songArtworkFileOffset = (uint)num;
+                this.songArtworkFileOffset = (uint)position;
                 for (int i = 0; i < this.SongArtworksCount; i++)
                 {
-                    num += (long)this.SongArtworkSizes[i];
+                    position += (long)this.SongArtworkSizes[i];
                 }
-                this.AudioEntries = new AudioFileReader[num7];
-                for (int i = 0; i < num7; i++)
+                this.AudioEntries = new AudioFileReader[audioEntryCount];
+                for (int i = 0; i < audioEntryCount; i++)
                 {
-                    ulong num8 = this.AudioFileSizes[i];
-                    this.AudioEntries[i] = AudioFileReader.readAudioFile(this.sngFile, num, checked((long)num8), true);
-                    num = checked(num + (long)num8);
+                    ulong audioFileSize = this.AudioFileSizes[i];
+                    this.AudioEntries[i] = AudioFileReader.readAudioFile(this.sngFile, position, checked((long)audioFileSize), true);
+                    position = checked(position + (long)audioFileSize);
                 }
             }
         }
