@@ -50,32 +50,31 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
     {
         if (this.audioFileNextByteIndex >= this.audioFileSize)
         {
-            int result = 0;
-            return result;
+            return 0;
         }
-        uint num = (uint)length;
-        if (checked(this.audioFileNextByteIndex + (long)((ulong)num)) > this.audioFileSize)
+        uint count = (uint)length;
+        if (checked(this.audioFileNextByteIndex + count) > this.audioFileSize)
         {
-            num = checked((uint)(this.audioFileSize - this.audioFileNextByteIndex));
+            count = checked((uint)(this.audioFileSize - this.audioFileNextByteIndex));
         }
-        byte* ptr = (byte*)buffer.ToPointer();
-        byte* ptr2 = stackalloc byte[16];
-        this.getXorKeyTo16ByteBlock(ptr2);
-        long num2 = this.audioFileNextByteIndex & 15L;
-        long num3 = 0L;
-        while (num3 < (long)((ulong)num))
+        byte* output = (byte*)buffer.ToPointer();
+        byte* xorKey = stackalloc byte[16];
+        this.getXorKeyTo16ByteBlock(xorKey);
+        long xorKeyIndex = this.audioFileNextByteIndex & 15L;
+        long i = 0L;
+        while (i < count)
         {
-            if (num2 == 16L)
+            if (xorKeyIndex == 16L)
             {
-                num2 = 0L;
-                this.getXorKeyTo16ByteBlock(ptr2);
+                xorKeyIndex = 0L;
+                this.getXorKeyTo16ByteBlock(xorKey);
             }
-            ptr[num3] = (byte)(*((byte*)this.audioFileAccessorPtr + this.audioFileNextByteIndex) ^ ptr2[num2]);
-            num3 += 1L;
-            num2 += 1L;
+            output[i] = (byte)(*((byte*)this.audioFileAccessorPtr + this.audioFileNextByteIndex) ^ xorKey[xorKeyIndex]);
+            i += 1L;
+            xorKeyIndex += 1L;
             this.audioFileNextByteIndex += 1L;
         }
-        return (int)num;
+        return (int)count;
     }
 
     public void Dispose()
@@ -103,16 +102,16 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
 
     private unsafe void getXorKeyTo16ByteBlock(byte* buffer)
     {
-        long num = (this.audioFileNextByteIndex >> 4) - 1L << 4;
-        if (num < 0L)
+        long previousBlockOffset = (this.audioFileNextByteIndex >> 4) - 1L << 4;
+        if (previousBlockOffset < 0L)
         {
-            byte* ptr = stackalloc byte[16];
-            *(long*)ptr = (long)this.SngFileXorKeyIV2;
-            *(long*)(ptr + 8) = (long)this.SngFileXorKeyIV1;
-            this.aes_cfb.getXorKeyCFB(ptr, buffer);
+            byte* iv = stackalloc byte[16];
+            *(ulong*)iv = this.SngFileXorKeyIV2;
+            *(ulong*)(iv + 8) = this.SngFileXorKeyIV1;
+            this.aes_cfb.getXorKeyCFB(iv, buffer);
             return;
         }
-        this.aes_cfb.getXorKeyCFB((byte*)this.audioFileAccessorPtr + num, buffer);
+        this.aes_cfb.getXorKeyCFB((byte*)this.audioFileAccessorPtr + previousBlockOffset, buffer);
     }
 
     public void CreateBassStreamFromAudioFile()
@@ -134,13 +133,13 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
             ʿʿʻˁʳˀʽʷʸʶʸ = new BassReadProc(AudioFileReader.BassReadCallbackStatic),
             ʻʿʹʿʾʲʳʵʾʽʷ = new BassSeekProc(AudioFileReader.BassSeekCallbackStatic)
         };
-        IntPtr value = GCHandle.ToIntPtr(this.BassUserInstance);
-        int num = Bass.ʾʴʵʵʴʿʾʷʴʲˀ(BassFlags.STREAMFILE_NOBUFFER, flags, fileProcedures, value);
-        if (num == 0)
+        IntPtr userInstance = GCHandle.ToIntPtr(this.BassUserInstance);
+        int handle = Bass.ʾʴʵʵʴʿʾʷʴʲˀ(BassFlags.STREAMFILE_NOBUFFER, flags, fileProcedures, userInstance);
+        if (handle == 0)
         {
             throw new BassException(Bass.ˁʼʿʶʳˀʼʾʳˁʲ());
         }
-        this.BassStreamHandle = num;
+        this.BassStreamHandle = handle;
     }
 
     private AudioFileReader.BassCallbackContext bassCallbackContext;
@@ -197,12 +196,11 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
             throw new ArgumentException("size too small", "size");
         }
         AudioFileReader audioFileReader = new AudioFileReader(audioFile, offset, size, isEncrypted);
-        AudioFileReader result;
         try
         {
-            byte* ptr = null;
-            audioFileReader.audioFileAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr);
-            audioFileReader.audioFileAccessorPtr = (IntPtr)((void*)(ptr + audioFileReader.audioFileAccessor.PointerOffset));
+            byte* viewPointer = null;
+            audioFileReader.audioFileAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref viewPointer);
+            audioFileReader.audioFileAccessorPtr = (IntPtr)(viewPointer + audioFileReader.audioFileAccessor.PointerOffset);
             try
             {
                 audioFileReader.isAudioFileEncrypted = isEncrypted;
@@ -224,11 +222,11 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
                 audioFileReader.bassCallbackContext.BassFileProcs = audioFileReader.BassFileProcs;
                 if (isEncrypted)
                 {
-                    IntPtr intPtr = audioFileReader.audioFileAccessorPtr;
-                    audioFileReader.AudioFileTrackType = (int)(*(long*)(void*)intPtr);
-                    audioFileReader.SngFileXorKeyIV1 = (ulong)(*(long*)(void*)(intPtr + 8));
-                    audioFileReader.SngFileXorKeyIV2 = (ulong)(*(long*)(void*)(intPtr + 16));
-                    audioFileReader.audioFileSize = *(long*)(void*)(intPtr + 24) & long.MaxValue;
+                    IntPtr entryHeader = audioFileReader.audioFileAccessorPtr;
+                    audioFileReader.AudioFileTrackType = (int)*(long*)entryHeader;
+                    audioFileReader.SngFileXorKeyIV1 = *(ulong*)(entryHeader + 8);
+                    audioFileReader.SngFileXorKeyIV2 = *(ulong*)(entryHeader + 16);
+                    audioFileReader.audioFileSize = *(long*)(entryHeader + 24) & long.MaxValue;
                     audioFileReader.audioFileAccessorPtr += 32;
                     if (audioFileReader.audioFileSize > size - 32L)
                     {
@@ -240,7 +238,7 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
                     audioFileReader.audioFileSize = size;
                     audioFileReader.audioFile = audioFile;
                 }
-                result = audioFileReader;
+                return audioFileReader;
             }
             catch
             {
@@ -253,7 +251,6 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
             audioFileReader.ReleaseAudioFileAndDispose();
             throw;
         }
-        return result;
     }
 
     public void ReleaseBassStream()
@@ -281,33 +278,32 @@ internal partial class AudioFileReader : IAudioFileReader, IDisposable
     {
         if (this.audioFileNextByteIndex >= this.audioFileSize)
         {
-            int result = 0;
-            return result;
+            return 0;
         }
-        int num = length;
-        if (checked(this.audioFileNextByteIndex + (long)num) > this.audioFileSize)
+        int count = length;
+        if (checked(this.audioFileNextByteIndex + count) > this.audioFileSize)
         {
-            num = checked((int)(this.audioFileSize - this.audioFileNextByteIndex));
+            count = checked((int)(this.audioFileSize - this.audioFileNextByteIndex));
         }
-        byte* ptr = (byte*)buffer.ToPointer();
-        byte* ptr2 = (byte*)checked(unchecked((ulong)this.audioFileAccessorPtr.ToPointer()) + unchecked((ulong)this.audioFileNextByteIndex));
-        if (num == 1)
+        byte* output = (byte*)buffer.ToPointer();
+        byte* input = (byte*)this.audioFileAccessorPtr + this.audioFileNextByteIndex;
+        if (count == 1)
         {
-            *ptr = *ptr2;
+            *output = *input;
         }
-        else if (num < 8)
+        else if (count < 8)
         {
-            for (int i = 0; i < num; i = checked(i + 1))
+            for (int i = 0; i < count; i++)
             {
-                *(byte*)(ptr + i) = ptr2[i];
+                output[i] = input[i];
             }
         }
         else
         {
-            Unsafe.CopyBlockUnaligned((void*)ptr, (void*)ptr2, checked((uint)num));
+            Unsafe.CopyBlockUnaligned(output, input, (uint)count);
         }
-        this.audioFileNextByteIndex = checked(this.audioFileNextByteIndex + (long)num);
-        return num;
+        this.audioFileNextByteIndex = checked(this.audioFileNextByteIndex + count);
+        return count;
     }
 
     [AOT.MonoPInvokeCallback(typeof(BassSeekProc))]
