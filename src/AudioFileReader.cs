@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using AOT;
 using UnityEngine;
 
 internal partial class AudioFileReader : IAudioFileReader, IDisposable

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 public static class HexHashing
 {
     /// <summary>

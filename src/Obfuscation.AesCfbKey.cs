@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System;
-using UnityEngine;
 
 public static partial class Obfuscation
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using UnityEngine;
 
 public static partial class Obfuscation
 {
@@ -78,8 +77,6 @@ public static partial class Obfuscation
         
         return (int) count;
     }
-
-    unsafe
 
     public static int typedMemcpy<T>(this byte[] byteArray, int offset, T[] dst, uint count) where T : unmanaged
     {

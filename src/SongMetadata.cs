@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Runtime.CompilerServices;
 
 /// <summary>
 /// One song entry, read field by field from a binary buffer in a fixed order.
